@@ -14,6 +14,7 @@ namespace ConvR08
 
         static OptionInfo()
         {
+            SysTable = "";
             DeleteData = true;
         }
 

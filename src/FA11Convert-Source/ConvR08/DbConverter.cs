@@ -533,6 +533,7 @@ namespace ConvR08
         , FK11_R12                                         
         , FK11_R11                                         
         , FK11_R10                                         
+        , AlveBex
         , FA10                                             
         , FK10                                             
         , FA08                                             
