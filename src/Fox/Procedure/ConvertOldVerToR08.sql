@@ -22,6 +22,9 @@ BEGIN
 
     SET @Sql = 'INSERT INTO ' + QUOTENAME(@TableName) + ' (' + @Columns + ') SELECT ' + @Columns
         + ' FROM ' + QUOTENAME(@TempName) + '; DELETE FROM ' + QUOTENAME(@TempName)
+    IF EXISTS (SELECT 1 FROM tempdb.sys.columns WHERE object_id = OBJECT_ID('tempdb..' + @TempName) AND is_identity = 1)
+        SET @Sql = 'SET IDENTITY_INSERT ' + QUOTENAME(@TableName) + ' ON; ' + @Sql
+            + '; SET IDENTITY_INSERT ' + QUOTENAME(@TableName) + ' OFF'
     EXEC (@Sql)
 END
 GO
