@@ -432,7 +432,7 @@ namespace ConvR08
             catch (Exception ex)
             {
                 MainWin.ErrorCount++;
-                MainWin.WriteLog(filename, ScriptCommand.CommandText);
+                MainWin.WriteLog(filename, _scriptCommand != null ? _scriptCommand.CommandText : "");
                 MainWin.AddAction(new[] { filename.Replace(App.Path, "."), "Fail", "", ex.Message + "\n\n"});
                 return;
             }
@@ -472,7 +472,7 @@ namespace ConvR08
             catch (Exception ex)
             {
                 MainWin.ErrorCount++;
-                MainWin.AddAction(new[] { file, "Fail", "", ex.Message + "\n\n" + ScriptCommand.CommandText});
+                MainWin.AddAction(new[] { file, "Fail", "", ex.Message + "\n\n" + (_scriptCommand != null ? _scriptCommand.CommandText : "")});
                 return;
             }
             MainWin.AddAction(new[] { file, "OK", "Update successful", "" });
