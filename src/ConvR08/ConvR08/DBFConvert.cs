@@ -63,7 +63,7 @@ namespace ConvR08
                 if (App.IsRunProcScript)
                 {
                     ProctList = GetFileList("Procedure");
-                    TableStructList = UpdateList.Concat(Ult.GetFileList("AllVer\\TableStruct")).ToArray();
+                    TableStructList = GetFileList("TableStruct").Concat(Ult.GetFileList("AllVer\\TableStruct")).ToArray();
                 }
 
                 if (App.IsRunCustomScript)
@@ -141,7 +141,7 @@ namespace ConvR08
 
         public void Start()
         {
-            if (filelist.Rows.Count == 0) return;
+            if (filelist == null) return;
             MainWin.ErrorCount = 0;
             t = new Thread((x) =>
             {
@@ -149,7 +149,7 @@ namespace ConvR08
                 {
                     int count = 1;
 
-                    if (ProctList.Length > 0)
+                    if (ProctList.Length + TableStructList.Length > 0)
                     {
                         MainWin.AddAction(new string[4] { "", "", "", "          ================= Start update procedure =================" });
                         foreach (var file in ProctList)

@@ -47,7 +47,7 @@ namespace ConvR08
                 if (App.IsRunProcScript)
                 {
                     ProctList = GetFileList("Procedure");
-                    TableStructList = UpdateList.Concat(Ult.GetFileList("AllVer\\TableStruct")).ToArray(); 
+                    TableStructList = GetFileList("TableStruct").Concat(Ult.GetFileList("AllVer\\TableStruct")).ToArray(); 
                 }
                 if (App.IsRunCustomScript)
                 {
@@ -110,7 +110,7 @@ namespace ConvR08
       
                #region Convert procedor
                #region  convert table structure
-                if(ProctList.Length > 0)
+                if(ProctList.Length + TableStructList.Length > 0)
                 {
                     MainWin.AddAction(new[] { "", "", "", "          ================= Start update procedure =================" });
                     foreach(var f in ProctList)
