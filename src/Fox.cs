@@ -34,11 +34,13 @@ namespace ConvR08
             if (!Fox.IsExits(tableconfig.TableName))
                 return;
             bool isError = false;
+            OleDbConnection foxConnection = null;
+            SqlConnection connection = null;
             //copy toan bo data tu Fox sang SQL
             try
             {
                 #region fox2sql
-                var foxConnection = new OleDbConnection("Provider=vfpoledb;Data Source=\"" + fullname + "\";Collating Sequence=machine;");
+                foxConnection = new OleDbConnection("Provider=vfpoledb;Data Source=\"" + fullname + "\";Collating Sequence=machine;");
                 foxConnection.Open();
 
                 OleDbCommand MyCommand = new OleDbCommand("select * from " + s, foxConnection);
@@ -48,7 +50,7 @@ namespace ConvR08
                 for (int i = 0; i < reader.FieldCount; i++)
                     mTable.Columns.Add(new DataColumn(reader.GetName(i), reader.GetFieldType(i)));
 
-                var connection = Fox.GetConnection();
+                connection = Fox.GetConnection();
 
                 var mTableErr = new DataTable(tableconfig.TableName);
                 mTableErr.Columns.Add("row", typeof(int));
@@ -153,6 +155,11 @@ namespace ConvR08
                 MainWin.ErrorCount++;
                 MainWin.AddAction(Path.Combine(path, filename), "Fail", "", e.Message);
                 return;
+            }
+            finally
+            {
+                if (connection != null) connection.Close();
+                if (foxConnection != null) foxConnection.Close();
             }
 
             if (!isError)
@@ -287,7 +294,7 @@ namespace ConvR08
 
         public static bool IsExits(string tablename)
         {
-            var cmd = new SqlCommand("SELECT name FROM sys.objects WHERE type = 'U' AND name = @name", GetConnection());
+            var cmd = new SqlCommand("SELECT name FROM sys.objects WHERE type = 'U' AND name = @name", new SqlConnection(SettingInfo.ConnectStringDbNew));
             cmd.Parameters.Add("@name", SqlDbType.NVarChar).Value = (object)tablename ?? DBNull.Value;
             var ds = new DataSet();
             new SqlDataAdapter(cmd).Fill(ds);
@@ -312,7 +319,7 @@ namespace ConvR08
             string text = "SELECT column_name as name FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @name";
             if (!isid)
                 text += "\nEXCEPT\nSELECT a.name FROM sys.identity_columns a JOIN sys.objects b ON a.object_id = b.object_id WHERE b.name = @name";
-            var cmd = new SqlCommand(text, GetConnection());
+            var cmd = new SqlCommand(text, new SqlConnection(SettingInfo.ConnectStringDbNew));
             cmd.Parameters.Add("@name", SqlDbType.NVarChar).Value = (object)name ?? DBNull.Value;
             var ds = new DataSet();
             new SqlDataAdapter(cmd).Fill(ds);

@@ -158,7 +158,7 @@ namespace ConvR08
 
                 _mappingtypes = new List<TypeMap>();
 
-                var ds = Fox.ReadData(string.Format("SELECT * FROM [{0}] WHERE 1 = 0", TableName.Replace("]", "]]")), Fox.GetConnection());
+                var ds = Fox.ReadData(string.Format("SELECT * FROM [{0}] WHERE 1 = 0", TableName.Replace("]", "]]")), new SqlConnection(SettingInfo.ConnectStringDbNew));
                 var tblCheck = ds.Tables[0];
 
                 Type tDestinateType;

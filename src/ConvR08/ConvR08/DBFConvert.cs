@@ -283,7 +283,7 @@ namespace ConvR08
             try
             {
                 query = string.Format(Ult.Px2BphtScript, SettingInfo.DbOld, SettingInfo.DbNew);
-                var dt = Fox.ReadData(query, Fox.GetConnection());
+                var dt = Fox.ReadData(query, new SqlConnection(SettingInfo.ConnectStringDbNew));
                 dt.Tables[0].DefaultView.Sort = "name";
                 return dt.Tables[0];
             }
@@ -365,6 +365,7 @@ namespace ConvR08
             SqlConnection conn = Fox.GetConnection();
             if (conn.State != ConnectionState.Open) 
                 conn.Open();
+            conn.Close();
             try
             {
                 fn = Path.GetFileName(filename);
