@@ -230,6 +230,8 @@ namespace ConvR08
                 {
                     var t = tm;
                     var fromValue = r[t.Name];
+                    if (fromValue == DBNull.Value && t.FromType != typeof(string) && t.ToType != typeof(string))
+                        continue;
 
                     if (t.FromType == typeof(decimal) && t.ToType == typeof(int))
                         r[t.MapName] = (int)(Decimal)r[t.Name];
@@ -245,7 +247,7 @@ namespace ConvR08
                     else
                     {
                         if (t.FromType == typeof(string) && fromValue.ToString().Trim() == "")
-                            r[t.MapName] = Activator.CreateInstance(t.ToType);
+                            r[t.MapName] = t.ToType == typeof(DateTime) ? DBNull.Value : Activator.CreateInstance(t.ToType);
                         else if (t.ToType == typeof(string))
                             r[t.MapName] = fromValue.ToString();
                         else
