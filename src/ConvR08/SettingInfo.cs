@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Data;
 using System.Data.SqlClient;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace ConvR08
 {
@@ -72,7 +74,7 @@ namespace ConvR08
                 DataRow row = ds.Tables[0].Rows[0];
                 Server = row["Server"].ToString();
                 User = row["User"].ToString();
-                Password = row["Password"].ToString();
+                Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(row["Password"].ToString()), null, DataProtectionScope.CurrentUser));
                 PathOld = row["PathOld"].ToString();
                 DbOld = row["DbOld"].ToString();
                 DbNew = row["DbNew"].ToString();
@@ -97,7 +99,9 @@ namespace ConvR08
                 tbl.Columns.Add("DbNew");
                 tbl.Columns.Add("ConvertType");
 
-                tbl.Rows.Add(Server, User, Password, PathOld, DbOld, DbNew, ConvertType.ToString());
+                // the password is kept encrypted for the Windows user (DPAPI)
+                string password = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Password), null, DataProtectionScope.CurrentUser));
+                tbl.Rows.Add(Server, User, password, PathOld, DbOld, DbNew, ConvertType.ToString());
                 ds.Tables.Add(tbl);
 
                 ds.WriteXml(FileName, XmlWriteMode.WriteSchema);

@@ -1,4 +1,5 @@
 using System.Data.SqlClient;
+using System.IO;
 using Xunit;
 
 // SettingInfo and OptionInfo are static: one test at a time
@@ -13,12 +14,13 @@ namespace ConvR08.Tests
         {
             SettingInfo.Server = @"svr\sql";
             SettingInfo.User = "sa";
-            SettingInfo.Password = "pw";
+            SettingInfo.Password = "Sa#2008pw";
             SettingInfo.PathOld = @"C:\FA10";
             SettingInfo.DbOld = "FA11";
             SettingInfo.DbNew = "R08";
             SettingInfo.ConvertType = OldVersions.FA10;
             SettingInfo.Save();
+            Assert.DoesNotContain("Sa#2008pw", File.ReadAllText("Setting.txt"));
 
             SettingInfo.Server = SettingInfo.User = SettingInfo.Password = "";
             SettingInfo.PathOld = SettingInfo.DbOld = SettingInfo.DbNew = "";
@@ -27,7 +29,7 @@ namespace ConvR08.Tests
 
             Assert.Equal(@"svr\sql", SettingInfo.Server);
             Assert.Equal("sa", SettingInfo.User);
-            Assert.Equal("pw", SettingInfo.Password);
+            Assert.Equal("Sa#2008pw", SettingInfo.Password);
             Assert.Equal(@"C:\FA10", SettingInfo.PathOld);
             Assert.Equal("FA11", SettingInfo.DbOld);
             Assert.Equal("R08", SettingInfo.DbNew);
