@@ -246,7 +246,7 @@ namespace ConvR08
         void CheckDuplicateFile()
         {
             var list = filelist.Rows.Cast<DataRow>().Where(a => !a["Path"].ToString().Trim().ToUpper().StartsWith("COSX"))
-                .Select(b => b["File_name"].ToString()).Select(c=>c).GroupBy(d => d).Select(f => new h<string, int>(f.Key, f.Count())).Where(e => e.Count > 1).Select(f => f.File_name).ToArray();
+                .Select(b => b["File_name"].ToString()).GroupBy(d => d).Select(f => new { File_name = f.Key, Count = f.Count() }).Where(e => e.Count > 1).Select(f => f.File_name).ToArray();
 
             if (!list.Any()) return;
 
@@ -255,7 +255,7 @@ namespace ConvR08
                 filelist.Rows.Remove(row);
 
             list = filelist.Rows.Cast<DataRow>().Where(a => !a["Path"].ToString().Trim().ToUpper().StartsWith("COSX"))
-                .Select(b=>b["File_name"].ToString()).Select(c=>c).GroupBy(d=>d).Select(f => new h<string, int>(f.Key, f.Count())).Where(e => e.Count > 1).Select(f => f.File_name).ToArray();
+                .Select(b=>b["File_name"].ToString()).GroupBy(d=>d).Select(f => new { File_name = f.Key, Count = f.Count() }).Where(e => e.Count > 1).Select(f => f.File_name).ToArray();
             
             if (!list.Any()) return;
 
