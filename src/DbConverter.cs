@@ -417,7 +417,7 @@ namespace ConvR08
             var script = "";
             try
             {
-                file = System.IO.Path.GetFileName(filename); ;
+                file = System.IO.Path.GetFileName(filename);
                 script = File.ReadAllText(filename);
 
                 script = string.Format(script, SettingInfo.DbOld, SettingInfo.DbNew); /// 1. replace string
@@ -455,7 +455,7 @@ namespace ConvR08
             var script = "";
             try
             {
-                file = System.IO.Path.GetFileName(filename); ;
+                file = System.IO.Path.GetFileName(filename);
                 script = File.ReadAllText(filename);
 
                 script = string.Format(script, SettingInfo.DbOld, SettingInfo.DbNew); /// 1. replace string

@@ -132,7 +132,7 @@ namespace ConvR08
                 if (tableconfig.UploadType != "NOSET")
                 {
 
-                    cmd = new SqlCommand("EXEC " + "ConvertOldVerToR08" + " @OldVer, @TempName, @TableName", connection);
+                    cmd = new SqlCommand("EXEC ConvertOldVerToR08 @OldVer, @TempName, @TableName", connection);
                     cmd.Parameters.Add("@OldVer", SqlDbType.VarChar).Value = SettingInfo.ConvertType.ToString();
                     cmd.Parameters.Add("@TempName", SqlDbType.VarChar).Value = string.Format("#{0}", tableconfig.TableName);
                     cmd.Parameters.Add("@TableName", SqlDbType.VarChar).Value = tableconfig.TableName;
@@ -175,7 +175,6 @@ namespace ConvR08
         public static void Upload(DataTable tbl, Config.TableConfig tableconfig, SqlConnection connection)
         {
 
-            string name = tableconfig.Name;
             string tablename = tableconfig.TableName;
 
             foreach (var item in tableconfig.FoxRemoveColumnMapping)
@@ -216,9 +215,8 @@ namespace ConvR08
                 return;
 
             var listTypeMap = tableconfig.GetMappingTypes(tbl);
-            foreach (var tm in listTypeMap)
+            foreach (var t in listTypeMap)
             {
-                var t = tm;
                 tbl.Columns.Add(t.MapName, t.ToType);
             }
 
@@ -226,9 +224,8 @@ namespace ConvR08
             {
                 VerifyData(r);
 
-                foreach (var tm in listTypeMap)
+                foreach (var t in listTypeMap)
                 {
-                    var t = tm;
                     var fromValue = r[t.Name];
                     if (fromValue == DBNull.Value && t.FromType != typeof(string) && t.ToType != typeof(string))
                         continue;
@@ -261,9 +258,8 @@ namespace ConvR08
             }
 
 
-            foreach (var tm in listTypeMap)
+            foreach (var t in listTypeMap)
             {
-                var t = tm;
                 tbl.Columns.Remove(t.Name);
                 tbl.Columns[t.MapName].ColumnName = t.Name;
             }
@@ -283,7 +279,7 @@ namespace ConvR08
 
             if (tableconfig.UploadType == "NOSET")
             {
-                var cmd1 = new SqlCommand("EXEC " + "ConvertOldVerToR08" + " @OldVer, @TempName, @TableName", connection);
+                var cmd1 = new SqlCommand("EXEC ConvertOldVerToR08 @OldVer, @TempName, @TableName", connection);
                 cmd1.Parameters.Add("@OldVer", SqlDbType.VarChar).Value = SettingInfo.ConvertType.ToString();
                 cmd1.Parameters.Add("@TempName", SqlDbType.VarChar).Value = string.Format("#{0}", tableconfig.TableName);
                 cmd1.Parameters.Add("@TableName", SqlDbType.VarChar).Value = tableconfig.TableName;
@@ -306,8 +302,6 @@ namespace ConvR08
 
         public static string GetMergeFields(DataTable tbl, string[] fields)
         {
-            string name = tbl.TableName;
-
             var cs = tbl.Columns.Cast<DataColumn>().Where(x => !fields.Contains(x.ColumnName)).ToArray();
             foreach (DataColumn c in cs)
                 tbl.Columns.Remove(c);
